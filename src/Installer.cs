@@ -6,6 +6,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
+using System.Threading;
 using System.Windows.Forms;
 
 static class Installer {
@@ -151,8 +152,14 @@ static class Installer {
         Process running = null;
         // ArgumentException means the process has already exited.
         try { running = Process.GetProcessById(int.Parse(args[1])); } catch (ArgumentException) {}
-        using (running) if (running != null && !running.WaitForExit(15000))
-            throw new IOException("Close MechAssault before installing the update.");
+        using (running) {
+            // Under Mono, WaitForExit(int) returns false at once for a process that is not our child;
+            // HasExited is right there.
+            var waited = Stopwatch.StartNew();
+            while (running != null && !running.HasExited && waited.ElapsedMilliseconds < 15000) Thread.Sleep(100);
+            if (running != null && !running.HasExited)
+                throw new IOException("Close MechAssault before installing the update.");
+        }
 
         var contents = Path.Combine(work, "files");
         var backup = Path.Combine(work, "backup");
