@@ -152,14 +152,12 @@ static class Installer {
         Process running = null;
         // ArgumentException means the process has already exited.
         try { running = Process.GetProcessById(int.Parse(args[1])); } catch (ArgumentException) {}
-        using (running) {
-            // Under Mono, WaitForExit(int) returns false at once for a process that is not our child;
-            // HasExited is right there.
-            var waited = Stopwatch.StartNew();
-            while (running != null && !running.HasExited && waited.ElapsedMilliseconds < 15000) Thread.Sleep(100);
-            if (running != null && !running.HasExited)
-                throw new IOException("Close MechAssault before installing the update.");
-        }
+        // Under Mono, WaitForExit(int) returns false at once for a process that is not our child, so
+        // this polls HasExited, which is right there.
+        using (running)
+            for (var waited = Stopwatch.StartNew(); running != null && !running.HasExited; Thread.Sleep(100))
+                if (waited.ElapsedMilliseconds >= 15000)
+                    throw new IOException("Close MechAssault before installing the update.");
 
         var contents = Path.Combine(work, "files");
         var backup = Path.Combine(work, "backup");
