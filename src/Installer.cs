@@ -153,7 +153,7 @@ static class Installer {
         // ArgumentException means the process has already exited.
         try { running = Process.GetProcessById(int.Parse(args[1])); } catch (ArgumentException) {}
         // Under Mono, WaitForExit(int) returns false at once for a process that is not our child, so
-        // this polls HasExited, which is right there.
+        // this polls HasExited, which Mono reports correctly.
         using (running)
             for (var waited = Stopwatch.StartNew(); running != null && !running.HasExited; Thread.Sleep(100))
                 if (waited.ElapsedMilliseconds >= 15000)
