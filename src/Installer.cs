@@ -28,12 +28,7 @@ static class Installer {
         Directory.CreateDirectory(work);
         try {
             var zip = Path.Combine(work, "update.zip");
-            ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-            var request = WebRequest.CreateHttp(source);
-            request.UserAgent = "MechAssault-PC-Recomp";
-            request.Timeout = 20000;
-            request.ReadWriteTimeout = 20000;
-            using (var response = request.GetResponse())
+            using (var response = CreateRequest(source).GetResponse())
             using (var input = response.GetResponseStream())
             using (var output = File.Create(zip)) {
                 // ResponseUri is the address after any redirects, so this rejects a chain that
@@ -68,6 +63,15 @@ static class Installer {
             Directory.Delete(work, true);
             throw;
         }
+    }
+
+    internal static HttpWebRequest CreateRequest(Uri address) {
+        ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
+        var request = WebRequest.CreateHttp(address);
+        request.UserAgent = "MechAssault-PC-Recomp";
+        request.Timeout = 20000;
+        request.ReadWriteTimeout = 20000;
+        return request;
     }
 
     /// <summary>

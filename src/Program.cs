@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
@@ -20,12 +19,9 @@ static class Program {
 
     static void Update() {
         var install = Path.GetDirectoryName(Application.ExecutablePath);
-        var request = WebRequest.CreateHttp("https://api.github.com/repos/LorleVia/MechAssault-PC-Recomp/releases/latest");
-        request.UserAgent = "MechAssault-PC-Recomp";
-        request.Timeout = 20000;
-        request.ReadWriteTimeout = 20000;
+        var latest = new Uri("https://api.github.com/repos/LorleVia/MechAssault-PC-Recomp/releases/latest");
         Dictionary<string, object> release;
-        using (var response = request.GetResponse())
+        using (var response = Installer.CreateRequest(latest).GetResponse())
         using (var reader = new StreamReader(response.GetResponseStream()))
             release = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(reader.ReadToEnd());
         var tag = (string)release["tag_name"];
